@@ -2,9 +2,13 @@
 // on the seeded database (scripts/test.sh starts it afresh). The tests run in order and share that database.
 const { test, before, after } = require('node:test');
 const assert = require('node:assert');
+const fs = require('node:fs');
+const os = require('node:os');
+const path = require('node:path');
 const { chromium } = require('playwright-core');
 
 const base = 'http://127.0.0.1:8080';
+const uploads = path.join(__dirname, '..', 'src', 'Uploads', 'TicketFiles');
 let browser;
 
 before(async () => {
@@ -92,5 +96,53 @@ test('Logout from the menu ends the session: the ticket page then asks to sign i
     await page.goto(base + '/Ticketsmloyal/brimetecViewTicket?ticketid=1');
     assert.ok(await page.isVisible('#password'));
     assert.match(page.url(), /returnUrl=%2FTicketsmloyal%2FbrimetecViewTicket%3Fticketid%3D1$/);
+    await page.context().close();
+});
+
+// Chooses files on the page's file input and waits until the page has each one's fileuniqueid from Tickets/Upload.
+async function attach(page, files) {
+    await page.setInputFiles('input[type=file]', files);
+    await page.waitForFunction(count => addfileList.length == count && addfileList.every(f => f.fileuniqueid), files.length);
+    return page.evaluate(() => addfileList.map(f => ({ filename: f.filename, fileuniqueid: f.fileuniqueid })));
+}
+
+test('attach files: both chosen files upload and are listed, and one is removed with its delete icon', async () => {
+    const page = await openTicket(2);
+    const files = [{ name: 'first.txt', mimeType: 'text/plain', buffer: Buffer.from('first file') },
+        { name: 'second file.csv', mimeType: 'text/csv', buffer: Buffer.from('a,b\n1,2\n') }];
+    const attached = await attach(page, files);
+    assert.deepStrictEqual(attached.map(f => f.filename), ['first.txt', 'second file.csv']);
+    for (const [i, file] of attached.entries()) {
+        assert.match(file.fileuniqueid, /^[0-9a-f]{32}$/);
+        assert.deepStrictEqual(fs.readFileSync(path.join(uploads, file.fileuniqueid + '$@$' + file.filename)), files[i].buffer);
+    }
+    assert.match(await page.textContent('#divattachment'), /first\.txt[\s\S]*second file\.csv/);
+
+    await page.$eval('#divattachment i[imgname="first.txt"]', icon => icon.click());
+    const listed = await page.textContent('#divattachment');
+    assert.match(listed, /second file/);
+    assert.doesNotMatch(listed, /first/);
+    await page.context().close();
+});
+
+test('attach files: a refused type gets the alert and a choice over 25 MB the message, and neither uploads', async () => {
+    const page = await openTicket(2);
+    const uploadsSent = [];
+    page.on('request', request => request.url().includes('/Tickets/Upload') && uploadsSent.push(request.url()));
+    const alerts = [];
+    page.on('dialog', dialog => { alerts.push(dialog.message()); dialog.accept(); });
+
+    await page.setInputFiles('input[type=file]', { name: 'tool.exe', mimeType: 'application/octet-stream', buffer: Buffer.from('MZ') });
+    assert.deepStrictEqual(alerts, ['File type/extension not allowed!.Please make a zip/rar then upload it.']);
+
+    const big = path.join(fs.mkdtempSync(path.join(os.tmpdir(), 'helpdesk-')), 'big.zip');
+    fs.writeFileSync(big, '');
+    fs.truncateSync(big, 25 * 1024 * 1024 + 1);
+    await page.setInputFiles('input[type=file]', big);
+    assert.strictEqual(await page.textContent('#spndescerror'), 'Maximum file size allowed 25 MB ! ');
+    assert.ok(await page.isVisible('#spndescerror'));
+    await page.waitForTimeout(500);
+    assert.deepStrictEqual(uploadsSent, []);
+    fs.rmSync(path.dirname(big), { recursive: true });
     await page.context().close();
 });

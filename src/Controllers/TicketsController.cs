@@ -36,5 +36,26 @@ SELECT priority_id, priority_name FROM priorities ORDER BY priority_id;
 SELECT brand_id, brand_name FROM brands ORDER BY brand_id;
 SELECT status_id, status_name FROM statuses ORDER BY status_id;"), JsonRequestBehavior.AllowGet);
         }
+
+        static string FilePath(string folder, string fileuniqueid, string filename)
+        {
+            return Path.Combine(folder, fileuniqueid + "$@$" + Path.GetFileName(filename));
+        }
+
+        [HttpPost]
+        public JsonResult Upload()
+        {
+            var folder = Server.MapPath("~/Uploads/TicketFiles");
+            Directory.CreateDirectory(folder);
+            var saved = new List<object>();
+            for (int i = 0; i < Request.Files.Count; i++)
+            {
+                var file = Request.Files[i];
+                var fileuniqueid = Guid.NewGuid().ToString("N");
+                file.SaveAs(FilePath(folder, fileuniqueid, file.FileName));
+                saved.Add(new { filename = file.FileName, fileuniqueid });
+            }
+            return Json(saved);
+        }
     }
 }
