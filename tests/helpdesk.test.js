@@ -33,6 +33,7 @@ async function signIn(user, password, url = '/Tickets/Dashboard') {
 async function openTicket(ticketid, user = 'alice', password = 'alice123') {
     const page = await signIn(user, password, '/Ticketsmloyal/brimetecViewTicket?ticketid=' + ticketid);
     await page.waitForSelector('.thread_block');
+    await page.waitForFunction(() => CKEDITOR.instances.txtDescription && CKEDITOR.instances.txtDescription.status == 'ready');
     return page;
 }
 
@@ -72,6 +73,9 @@ test('ticket page: header, CCs, brand, public thread with the own comment highli
         ['-- Select --', 'Low', 'Normal', 'High']);
     assert.strictEqual(await page.$$eval('#ddlworkedby option', options => options.length), 5);
     assert.match(await page.textContent('.dropdown-menu'), /alice/i);
+    assert.match(await page.textContent('.dropup .sticket'), /Submit as\s+Open/);
+    assert.deepStrictEqual(await page.$$eval('.dropup li .sticket', links => links.map(a => a.textContent)),
+        ['Submit as  Pending', 'Submit as  Resolved', 'Submit as  Closed']);
     await page.context().close();
 
     const notFromMail = await openTicket(2);
@@ -145,4 +149,63 @@ test('attach files: a refused type gets the alert and a choice over 25 MB the me
     assert.deepStrictEqual(uploadsSent, []);
     fs.rmSync(path.dirname(big), { recursive: true });
     await page.context().close();
+});
+
+// Lists ticket 1's comments through the app, as the page loads them.
+async function comments(page) {
+    return page.evaluate(() => fetch('/Ticketsmloyal/ViewTicketDetail?ticketid=1').then(r => r.json()).then(data => data[1]));
+}
+
+test('reply: Submit needs an assignee, and a session that has ended is told and adds nothing', async () => {
+    const page = await openTicket(1);
+    const before = (await comments(page)).length;
+    await page.evaluate(() => $('#ddlassignee').val('0').trigger('change'));
+    await page.click('.dropup .sticket');
+    assert.strictEqual(await page.textContent('#spnddlassignee'), 'Please select assignee');
+
+    await page.evaluate(() => $('#ddlassignee').val('bob').trigger('change'));
+    await page.context().clearCookies();
+    const alert = new Promise(resolve => page.once('dialog', dialog => { resolve(dialog.message()); dialog.accept(); }));
+    await page.click('.dropup .sticket');
+    assert.strictEqual(await alert, 'Your session has expired, please sign in again.');
+    await page.context().close();
+    const again = await openTicket(1);
+    assert.strictEqual((await comments(again)).length, before);
+    await again.context().close();
+});
+
+test('reply: stored with its file, status, assignee and CCs, mailed with the public thread, and its file downloads', async () => {
+    const page = await openTicket(1);
+    await page.click('#ddlassignee + .select2 .select2-selection');
+    await page.click('.select2-results__option:text("Carol Clark")');
+    await page.fill('.bootstrap-tagsinput input', 'extra@example.com');
+    await page.keyboard.press('Enter');
+    await page.frameLocator('iframe.cke_wysiwyg_frame').locator('body').click();
+    await page.keyboard.type('The refund was sent again today.');
+    const [file] = await attach(page, [{ name: 'receipt.pdf', mimeType: 'application/pdf', buffer: Buffer.from('%PDF-1.4 receipt') }]);
+    await page.click('.dropup .dropdown-toggle');
+    await Promise.all([page.waitForURL(/Dashboard/), page.click('.dropup li .sticket:has-text("Pending")')]);
+    assert.strictEqual(decodeURIComponent(page.url()), base + '/Tickets/Dashboard?ticketno=O$1');
+    const row = await page.textContent('tr.table-success');
+    assert.match(row, /#1[\s\S]*Pending[\s\S]*Carol Clark/);
+
+    await Promise.all([page.waitForNavigation(), page.click('tr.table-success a')]);
+    await page.waitForSelector('.thread_block');
+    const reply = page.locator('.highlight_curr', { hasText: 'The refund was sent again today.' });
+    const link = reply.locator('a[download="receipt.pdf"]');
+    assert.strictEqual(await link.getAttribute('href'), '/Uploads/TicketFiles/' + file.fileuniqueid + '$@$receipt.pdf');
+    const [download] = await Promise.all([page.waitForEvent('download'), link.click()]);
+    assert.strictEqual(fs.readFileSync(await download.path(), 'utf8'), '%PDF-1.4 receipt');
+    assert.strictEqual(await page.inputValue('#txtccs'), 'mary@example.com,ops@example.org,extra@example.com');
+    await page.context().close();
+
+    const mails = fs.readFileSync(path.join(__dirname, '..', '.run', 'mail.log'), 'utf8').split('MESSAGE FOLLOWS');
+    const mail = mails.filter(m => m.includes('The refund was sent again today.'));
+    assert.strictEqual(mail.length, 1);
+    assert.match(mail[0], /^To: john@example\.com$/m);
+    assert.match(mail[0], /^Cc: mary@example\.com, ops@example\.org, extra@example\.com$/m);
+    assert.match(mail[0], /^Subject: Refund not received$/m);
+    assert.match(mail[0], /The refund was sent again today\.[\s\S]*John Doe[\s\S]*we are checking it with the payments team/);
+    assert.doesNotMatch(mail[0], /Internal: the refund batch failed/);
+    assert.match(mail[0], /filename=receipt\.pdf\s+JVBERi0xLjQgcmVjZWlwdA==/);
 });

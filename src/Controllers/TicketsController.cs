@@ -57,5 +57,59 @@ SELECT status_id, status_name FROM statuses ORDER BY status_id;"), JsonRequestBe
             }
             return Json(saved);
         }
+
+        [HttpPost]
+        public JsonResult UpdateTicket(int ticket_id, string subject, string comment, string assignee, int laststatus,
+            string attached_files, string arrPrevcomments, string ccs)
+        {
+            try
+            {
+                var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+                var files = json.Deserialize<List<Dictionary<string, string>>>(attached_files ?? "[]");
+                var values = new List<object> { ticket_id, Session["UserID"], Session["UserName"], comment, laststatus, assignee, ccs ?? "" };
+                var sql = new StringBuilder(@"
+INSERT INTO ticket_comments (ticket_id, user_id, user_name, comment, is_internalreply, created) VALUES (@p0, @p1, @p2, @p3, 0, NOW());
+SET @row_id = LAST_INSERT_ID();");
+                foreach (var file in files)
+                {
+                    if (file["filename"] == "0")
+                        continue;
+                    sql.AppendFormat("INSERT INTO ticket_files (ticket_id, reference_id, file_name, fileuniqueid) VALUES (@p0, @row_id, @p{0}, @p{1});",
+                        values.Count, values.Count + 1);
+                    values.Add(file["filename"]);
+                    values.Add(file["fileuniqueid"]);
+                }
+                sql.Append("UPDATE tickets SET status_id = @p4, assignee = @p5, ccs = @p6 WHERE ticket_id = @p0;");
+                sql.Append("SELECT generated_by FROM tickets WHERE ticket_id = @p0;");
+                var requester = (string)Db.Query(sql.ToString(), values.ToArray())[0][0]["generated_by"];
+
+                var body = new StringBuilder(comment);
+                foreach (var earlier in json.Deserialize<List<Dictionary<string, object>>>(arrPrevcomments ?? "[]") ?? new List<Dictionary<string, object>>())
+                {
+                    if (Convert.ToString(earlier["is_internalreply"]) == "0")
+                        body.AppendFormat("<hr /><p><b>{0}</b> {1}</p>{2}", HttpUtility.HtmlEncode(earlier["user_name"]),
+                            HttpUtility.HtmlEncode(earlier["created"]), earlier["comment"]);
+                }
+                using (var mail = new MailMessage { Subject = subject, Body = body.ToString(), IsBodyHtml = true })
+                using (var smtp = new SmtpClient())
+                {
+                    mail.To.Add(requester);
+                    foreach (var cc in (ccs ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        mail.CC.Add(cc.Trim());
+                    var folder = Server.MapPath("~/Uploads/TicketFiles");
+                    foreach (var file in files)
+                    {
+                        if (file["filename"] != "0")
+                            mail.Attachments.Add(new Attachment(FilePath(folder, file["fileuniqueid"], file["filename"])) { Name = file["filename"] });
+                    }
+                    smtp.Send(mail);
+                }
+                return Json(new { ticket_id });
+            }
+            catch (Exception ex)
+            {
+                return Json(new { ErrorMessage = ex.Message });
+            }
+        }
     }
 }
