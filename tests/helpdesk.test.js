@@ -209,3 +209,49 @@ test('reply: stored with its file, status, assignee and CCs, mailed with the pub
     assert.doesNotMatch(mail[0], /Internal: the refund batch failed/);
     assert.match(mail[0], /filename=receipt\.pdf\s+JVBERi0xLjQgcmVjZWlwdA==/);
 });
+
+test('Pagination from the menu: 0 is refused, 1 row a page shows one ticket and a link to the next', async () => {
+    const page = await openTicket(1, 'carol', 'carol123');
+    await page.click('#navbarDropdownMenuLink');
+    await Promise.all([page.waitForNavigation(), page.click('a.dropdown-item:text("Pagination")')]);
+    assert.strictEqual(await page.inputValue('#pagesize'), '10');
+    await page.fill('#pagesize', '0');
+    await Promise.all([page.waitForNavigation(), page.click('button[type=submit]')]);
+    assert.match(await page.textContent('form'), /Rows per page must be a whole number of 1 or more\./);
+
+    await page.fill('#pagesize', '1');
+    await Promise.all([page.waitForNavigation(), page.click('button[type=submit]')]);
+    assert.match(page.url(), /\/Tickets\/Dashboard$/);
+    assert.deepStrictEqual(await page.$$eval('tbody tr a', links => links.map(a => a.textContent)), ['#2']);
+    await Promise.all([page.waitForNavigation(), page.click('a:text("Next")')]);
+    assert.deepStrictEqual(await page.$$eval('tbody tr a', links => links.map(a => a.textContent)), ['#1']);
+    assert.strictEqual(await page.isVisible('a:text("Next")'), false);
+    assert.ok(await page.isVisible('a:text("Previous")'));
+    await page.context().close();
+});
+
+test('Change Password: wrong current, empty or unconfirmed new ones are refused; a change takes over the sign-in', async () => {
+    const page = await openTicket(1, 'dave', 'dave123');
+    await page.click('#navbarDropdownMenuLink');
+    await Promise.all([page.waitForNavigation(), page.click('a.dropdown-item:text("Change Password")')]);
+    const change = async (current, newpassword, confirm) => {
+        await page.fill('#current', current);
+        await page.fill('#newpassword', newpassword);
+        await page.fill('#confirm', confirm);
+        await Promise.all([page.waitForNavigation(), page.click('button[type=submit]')]);
+        return page.textContent('.message');
+    };
+    assert.strictEqual(await change('wrong', 'dave456', 'dave456'), 'The current password is wrong.');
+    assert.strictEqual(await change('dave123', '', ''), 'The new password is empty.');
+    assert.strictEqual(await change('dave123', 'dave456', 'dave789'), 'The new password and its confirmation differ.');
+    assert.strictEqual(await change('dave123', 'dave456', 'dave456'), 'Your password has been changed.');
+    await Promise.all([page.waitForNavigation(), page.click('a:text("Logout")')]);
+    await page.context().close();
+
+    const old = await signIn('dave', 'dave123');
+    assert.match(await old.textContent('form'), /Invalid user id or password/);
+    await old.context().close();
+    const changed = await signIn('dave', 'dave456');
+    assert.match(changed.url(), /\/Tickets\/Dashboard$/);
+    await changed.context().close();
+});

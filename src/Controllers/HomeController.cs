@@ -31,5 +31,29 @@ namespace Helpdesk.Controllers
                 return Redirect(returnUrl);
             return RedirectToAction("Dashboard", "Tickets");
         }
+
+        [SignedIn]
+        public ActionResult ChangePassword()
+        {
+            return View();
+        }
+
+        [HttpPost, SignedIn]
+        public ActionResult ChangePassword(string current, string newpassword, string confirm)
+        {
+            var userId = Session["UserID"];
+            if (Db.Query("SELECT user_id FROM users WHERE user_id = @p0 AND password_hash = SHA2(@p1, 256)", userId, current ?? "")[0].Count == 0)
+                ViewBag.Message = "The current password is wrong.";
+            else if (string.IsNullOrEmpty(newpassword))
+                ViewBag.Message = "The new password is empty.";
+            else if (newpassword != confirm)
+                ViewBag.Message = "The new password and its confirmation differ.";
+            else
+            {
+                Db.Query("UPDATE users SET password_hash = SHA2(@p1, 256) WHERE user_id = @p0", userId, newpassword);
+                ViewBag.Message = "Your password has been changed.";
+            }
+            return View();
+        }
     }
 }

@@ -28,6 +28,29 @@ SELECT COUNT(*) AS total FROM tickets;", pageSize, (page - 1) * pageSize);
             return View(data[0]);
         }
 
+        public ActionResult UserSettings(string returnUrl)
+        {
+            ViewBag.pagesize = Db.Query("SELECT page_size FROM users WHERE user_id = @p0", Session["UserID"])[0][0]["page_size"];
+            ViewBag.returnUrl = returnUrl;
+            return View();
+        }
+
+        [HttpPost]
+        public ActionResult UserSettings(string pagesize, string returnUrl)
+        {
+            if (!int.TryParse(pagesize, out int size) || size < 1)
+            {
+                ViewBag.pagesize = pagesize;
+                ViewBag.returnUrl = returnUrl;
+                ViewBag.Message = "Rows per page must be a whole number of 1 or more.";
+                return View();
+            }
+            Db.Query("UPDATE users SET page_size = @p1 WHERE user_id = @p0", Session["UserID"], size);
+            if (!string.IsNullOrEmpty(returnUrl))
+                return Redirect(returnUrl);
+            return RedirectToAction("Dashboard");
+        }
+
         public JsonResult ticketdata()
         {
             return Json(Db.Query(@"
