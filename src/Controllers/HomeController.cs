@@ -27,7 +27,7 @@ namespace Helpdesk.Controllers
             }
             Session["UserID"] = users[0]["user_id"];
             Session["UserName"] = users[0]["user_name"];
-            if (!string.IsNullOrEmpty(returnUrl))
+            if (Url.IsLocalUrl(returnUrl))
                 return Redirect(returnUrl);
             return RedirectToAction("Dashboard", "Tickets");
         }

@@ -46,7 +46,7 @@ SELECT COUNT(*) AS total FROM tickets;", pageSize, (page - 1) * pageSize);
                 return View();
             }
             Db.Query("UPDATE users SET page_size = @p1 WHERE user_id = @p0", Session["UserID"], size);
-            if (!string.IsNullOrEmpty(returnUrl))
+            if (Url.IsLocalUrl(returnUrl))
                 return Redirect(returnUrl);
             return RedirectToAction("Dashboard");
         }
