@@ -16,7 +16,6 @@ namespace Helpdesk.Controllers
         public ActionResult Dashboard(string ticketno, int page = 1)
         {
             int pageSize = Convert.ToInt32(Db.Query("SELECT page_size FROM users WHERE user_id = @p0", Session["UserID"])[0][0]["page_size"]);
-            page = Math.Max(page, 1);
             var data = Db.Query(@"
 SELECT t.ticket_id, t.subject, s.status_name, u.user_name AS assignee, t.created FROM tickets t
 LEFT JOIN statuses s ON s.status_id = t.status_id LEFT JOIN users u ON u.user_id = t.assignee
@@ -89,14 +88,13 @@ SELECT status_id, status_name FROM statuses ORDER BY status_id;"), JsonRequestBe
             {
                 var json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 var files = json.Deserialize<List<Dictionary<string, string>>>(attached_files ?? "[]");
+                files.RemoveAll(file => file["filename"] == "0");
                 var values = new List<object> { ticket_id, Session["UserID"], Session["UserName"], comment, laststatus, assignee, ccs ?? "" };
                 var sql = new StringBuilder(@"
 INSERT INTO ticket_comments (ticket_id, user_id, user_name, comment, is_internalreply, created) VALUES (@p0, @p1, @p2, @p3, 0, NOW());
 SET @row_id = LAST_INSERT_ID();");
                 foreach (var file in files)
                 {
-                    if (file["filename"] == "0")
-                        continue;
                     sql.AppendFormat("INSERT INTO ticket_files (ticket_id, reference_id, file_name, fileuniqueid) VALUES (@p0, @row_id, @p{0}, @p{1});",
                         values.Count, values.Count + 1);
                     values.Add(file["filename"]);
@@ -121,10 +119,7 @@ SET @row_id = LAST_INSERT_ID();");
                         mail.CC.Add(cc.Trim());
                     var folder = Server.MapPath("~/Uploads/TicketFiles");
                     foreach (var file in files)
-                    {
-                        if (file["filename"] != "0")
-                            mail.Attachments.Add(new Attachment(FilePath(folder, file["fileuniqueid"], file["filename"])) { Name = file["filename"] });
-                    }
+                        mail.Attachments.Add(new Attachment(FilePath(folder, file["fileuniqueid"], file["filename"])) { Name = file["filename"] });
                     smtp.Send(mail);
                 }
                 return Json(new { ticket_id });
