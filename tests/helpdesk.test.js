@@ -147,6 +147,16 @@ test('attach files: a refused type gets the alert and a choice over 25 MB the me
     assert.ok(await page.isVisible('#spndescerror'));
     await page.waitForTimeout(500);
     assert.deepStrictEqual(uploadsSent, []);
+
+    // Tickets/Upload itself refuses what the page refuses
+    const stored = fs.readdirSync(uploads);
+    const refused = await page.evaluate(() => {
+        const form = new FormData();
+        form.append('notes.aspx', new Blob(['notes']), 'notes.aspx');
+        return fetch('/Tickets/Upload', { method: 'POST', body: form }).then(r => r.json());
+    });
+    assert.deepStrictEqual(refused, { ErrorMessage: 'File type/extension not allowed!' });
+    assert.deepStrictEqual(fs.readdirSync(uploads), stored);
     fs.rmSync(path.dirname(big), { recursive: true });
     await page.context().close();
 });

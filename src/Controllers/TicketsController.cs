@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Mail;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
@@ -64,6 +65,9 @@ SELECT status_id, status_name FROM statuses ORDER BY status_id;"), JsonRequestBe
             return Path.Combine(folder, fileuniqueid + "$@$" + Path.GetFileName(filename));
         }
 
+        // the file types that the page lets a reply attach
+        static readonly Regex AllowedFile = new Regex(@"\.(pdf|txt|doc|docx|ppt|pptx|xls|xlsx|zip|rar|png|jpg|jpeg|gif|csv|xml|wmz|ai|html|htm)$", RegexOptions.IgnoreCase);
+
         [HttpPost]
         public JsonResult Upload()
         {
@@ -73,6 +77,8 @@ SELECT status_id, status_name FROM statuses ORDER BY status_id;"), JsonRequestBe
             for (int i = 0; i < Request.Files.Count; i++)
             {
                 var file = Request.Files[i];
+                if (!AllowedFile.IsMatch(file.FileName))
+                    return Json(new { ErrorMessage = "File type/extension not allowed!" });
                 var fileuniqueid = Guid.NewGuid().ToString("N");
                 file.SaveAs(FilePath(folder, fileuniqueid, file.FileName));
                 saved.Add(new { filename = file.FileName, fileuniqueid });
