@@ -3,7 +3,7 @@ CREATE TABLE users (
     user_id VARCHAR(50) PRIMARY KEY,
     user_name VARCHAR(100) NOT NULL,
     team VARCHAR(50) NOT NULL,
-    password_hash CHAR(64) NOT NULL,
+    password_hash VARCHAR(100) NOT NULL,
     page_size INT NOT NULL DEFAULT 10
 );
 CREATE TABLE priorities (priority_id INT PRIMARY KEY, priority_name VARCHAR(50) NOT NULL);
@@ -39,11 +39,12 @@ CREATE TABLE ticket_files (
     fileuniqueid CHAR(32) NOT NULL
 );
 
+-- passwords alice123, bob123, carol123 and dave123, stored as HomeController stores them
 INSERT INTO users (user_id, user_name, team, password_hash) VALUES
-    ('alice', 'Alice Adams', 'Support', SHA2('alice123', 256)),
-    ('bob', 'Bob Brown', 'Support', SHA2('bob123', 256)),
-    ('carol', 'Carol Clark', 'Billing', SHA2('carol123', 256)),
-    ('dave', 'Dave Davis', 'Billing', SHA2('dave123', 256));
+    ('alice', 'Alice Adams', 'Support', 'sSsS1J8s+7e4OQLHkUo6Rg==:9IubJb097Jxxq/j/J93ePL+2eQLSVLrXM979/ysBVMo='),
+    ('bob', 'Bob Brown', 'Support', 'Gcy4qQxfgthAGKNlCUNsbA==:PR2goWvpa5dSCmtQDJ6AROIkxAe6051MiEqAWNn2/Fs='),
+    ('carol', 'Carol Clark', 'Billing', 'w21b+x+rneUour7R2wRPPA==:JZV8E+x5fP1vmzUpLDoRNxf2nOezuhwddd1g5bGmczs='),
+    ('dave', 'Dave Davis', 'Billing', 'JIhFfDEPWiEU/XLlD/5gQA==:dIyIYBgrFsC9GXN3CQdGP0s0PNut7hPYx7lt7EqRUHo=');
 INSERT INTO priorities VALUES (1, 'Low'), (2, 'Normal'), (3, 'High');
 INSERT INTO brands VALUES (1, 'Store'), (2, 'Wallet');
 INSERT INTO statuses VALUES (1, 'Open'), (2, 'Pending'), (3, 'Resolved'), (4, 'Closed');

@@ -2,6 +2,7 @@
 // on the seeded database (scripts/test.sh starts it afresh). The tests run in order and share that database.
 const { test, before, after } = require('node:test');
 const assert = require('node:assert');
+const { execFileSync } = require('node:child_process');
 const fs = require('node:fs');
 const os = require('node:os');
 const path = require('node:path');
@@ -251,17 +252,21 @@ test('Change Password: wrong current, empty or unconfirmed new ones are refused;
         await Promise.all([page.waitForNavigation(), page.click('button[type=submit]')]);
         return page.textContent('.message');
     };
-    assert.strictEqual(await change('wrong', 'dave456', 'dave456'), 'The current password is wrong.');
+    assert.strictEqual(await change('wrong', 'alice123', 'alice123'), 'The current password is wrong.');
     assert.strictEqual(await change('dave123', '', ''), 'The new password is empty.');
-    assert.strictEqual(await change('dave123', 'dave456', 'dave789'), 'The new password and its confirmation differ.');
-    assert.strictEqual(await change('dave123', 'dave456', 'dave456'), 'Your password has been changed.');
+    assert.strictEqual(await change('dave123', 'alice123', 'dave789'), 'The new password and its confirmation differ.');
+    assert.strictEqual(await change('dave123', 'alice123', 'alice123'), 'Your password has been changed.');
+    // a salt of its own: Dave's password, now the same as Alice's, is stored unlike hers
+    const stored = execFileSync('mysql', ['-h127.0.0.1', '-uhelpdesk', '-phelpdesk', 'helpdesk', '-N', '-e',
+        "SELECT password_hash FROM users WHERE user_id IN ('alice', 'dave')"]).toString().trim().split('\n');
+    assert.strictEqual(new Set(stored).size, 2);
     await Promise.all([page.waitForNavigation(), page.click('a:text("Logout")')]);
     await page.context().close();
 
     const old = await signIn('dave', 'dave123');
     assert.match(await old.textContent('form'), /Invalid user id or password/);
     await old.context().close();
-    const changed = await signIn('dave', 'dave456');
+    const changed = await signIn('dave', 'alice123');
     assert.match(changed.url(), /\/Tickets\/Dashboard$/);
     await changed.context().close();
 });
